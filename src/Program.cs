@@ -17,7 +17,7 @@ namespace Velvefen.Migration.Program
                 RegistryKey key32 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Galsavan Technologies\\Replay Media Catcher 4", false);
                 if (key32 == null)
                 {
-                    key32 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Wow6432Node\\SOFTWARE\\Galsavan Technologies\\Replay Media Catcher 4", false);
+                    key32 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Galsavan Technologies\\Replay Media Catcher 4", false);
                 }
 
                 if (key32 != null)
@@ -185,13 +185,14 @@ namespace Velvefen.Migration.Program
                                         Console.WriteLine(String.Format("copying {0} to {1}", userPath, Path.Combine(backupFolder, "user.config")));
                                         File.Copy(userPath, Path.Combine(backupFolder, "user.config"), true);
                                     }
-                                    catch
+                                    catch (Exception ex)
                                     {
+                                        Console.WriteLine(ex.Message);
                                     }
                                     
                                     // The first matching version folder ends the scan of this
                                     // armcp.exe folder, whether the copy worked or not. Copy
-                                    // failures are swallowed silently.
+                                    // failures are logged.
                                     break;
                                 }
                                 else
@@ -296,7 +297,7 @@ namespace Velvefen.Migration.Program
             if (oldKey == null || oldKey.Length == 0) 
             {
                 // This is where the regcode is for the 64-Bit version of RMC 4.
-                oldKey = loadKeyAndDelete(Microsoft.Win32.Registry.LocalMachine, @"Wow6432Node\SOFTWARE\Galsavan Technologies\Replay Media Catcher 4");
+                oldKey = loadKeyAndDelete(Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Wow6432Node\Galsavan Technologies\Replay Media Catcher 4");
 
                 if (oldKey == null || oldKey.Length == 0)
                 {

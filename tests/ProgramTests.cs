@@ -13,6 +13,7 @@ namespace Velvefen.Migration.Tests
     public class ProgramTests : IDisposable
     {
         const string ProductKey = @"SOFTWARE\Galsavan Technologies\Replay Media Catcher 4";
+        const string RedirectedKey = @"SOFTWARE\Wow6432Node\Galsavan Technologies\Replay Media Catcher 4";
         static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Velvefen.Migration.exe");
         readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         string Install => Path.Combine(root, "install");
@@ -71,7 +72,7 @@ namespace Velvefen.Migration.Tests
 
         [Theory]
         [InlineData(ProductKey)]
-        [InlineData(@"Wow6432Node\" + ProductKey)]
+        [InlineData(RedirectedKey)]
         public void FindsTheInstallFolderAndTheArmcpVersion(string key)
         {
             Installed(key);
@@ -119,6 +120,7 @@ namespace Velvefen.Migration.Tests
 
         [Theory]
         [InlineData("LocalMachine", ProductKey)]
+        [InlineData("LocalMachine", RedirectedKey)]
         [InlineData("CurrentUser", @"SOFTWARE\Replay Media Catcher 4")]
         public void MovesTheLicenceCodeOutOfTheRegistry(string hive, string key)
         {
