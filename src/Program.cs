@@ -229,7 +229,7 @@ namespace Velvefen.Migration.Program
             try
             {
                 Console.WriteLine(String.Format("Loading license from {0}\\{1}", hive.ToString(), location));
-                oldRegistry = (RegistryKey)hive.OpenSubKey(location);
+                oldRegistry = hive.OpenSubKey(location);
                 if (oldRegistry == null)
                 {
                     Console.WriteLine(String.Format("{0}\\{1} doesnt exist - returned null.", hive.ToString(), location));
@@ -248,7 +248,7 @@ namespace Velvefen.Migration.Program
                             // The first handle is read-only, so a second, writable handle is
                             // needed to delete the value. If the writable open returns null,
                             // DeleteValue throws and the inner catch logs it.
-                            oldRegistry2 = (RegistryKey)hive.OpenSubKey(location, true);
+                            oldRegistry2 = hive.OpenSubKey(location, true);
                             oldRegistry2.DeleteValue("RegCode");
                         }
                         catch (Exception e)
