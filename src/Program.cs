@@ -160,10 +160,10 @@ namespace Velvefen.Migration.Program
 
         private static void copyUserConfiguration(String version, String folder, String backupFolder)
         {
-            String path1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), folder);
-            if (Directory.Exists(path1))
+            String folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), folder);
+            if (Directory.Exists(folderPath))
             {
-                String[] dirs = Directory.GetDirectories(path1);
+                String[] dirs = Directory.GetDirectories(folderPath);
                 foreach (String dir in dirs)
                 {
                     // Only folders named with the armcp.exe prefix are searched.
@@ -211,7 +211,7 @@ namespace Velvefen.Migration.Program
             }
             else
             {
-                Console.WriteLine(String.Format("{0} doesnt exist", path1));
+                Console.WriteLine(String.Format("{0} doesnt exist", folderPath));
             }
         }
 
